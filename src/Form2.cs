@@ -1131,9 +1131,7 @@ namespace wScan
 			if (wPocetok >= 0 && wDolz > 4)
 			{
 
-				// The length wDolz - 4 is only in range when the marker starts at index 0. A later
-				// marker makes Substring throw, which ZapisiXml catches and reports.
-				wTxt = wProbajProcit.Substring(wPocetok + 4, wDolz - 4);
+				wTxt = wProbajProcit.Substring(wPocetok + 4, wDolz - wPocetok - 4);
 				wt_OvoGo_Chitav = Konv.TxtVoInt(wTxt);
 
 			}
