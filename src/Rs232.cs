@@ -59,19 +59,23 @@ namespace wScan
 
 		/// <summary>
 		/// Reads up to wKolku bytes into InputStream and returns how many, or -1 when nothing
-		/// arrives within the read timeout.
+		/// arrives within the read timeout, or the other end has gone.
 		/// </summary>
 		public int Read(int wKolku)
 		{
 			InputStream = new byte[wKolku];
 			try
 			{
-				return m_Port.Read(InputStream, 0, wKolku);
+				int wProcitani = m_Port.Read(InputStream, 0, wKolku);
+				if (wProcitani > 0)
+				{
+					return wProcitani;
+				}
 			}
 			catch (TimeoutException)
 			{
-				return -1;
 			}
+			return -1;
 		}
 
 		public void Close()
