@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -67,7 +68,7 @@ namespace wScan.Tests
 		public void Primi_WritesEveryRecordWithCrLf()
 		{
 			// Two Chr(200) in a row stay in a record's data; the terminal ends with three.
-			File.WriteAllBytes("records.txt", new byte[] { (byte)'q', (byte)'k', (byte)'q', (byte)'k', (byte)'2', 10, (byte)'A', 200, 200, (byte)'B', 10, (byte)'C', (byte)'$', 10 });
+			File.WriteAllText("records.txt", "qkqk2\nA\u00c8\u00c8B\nC$\n", Encoding.GetEncoding(28591));
 			Terminal("send", "records.txt");
 			Form2 form = Shown("ZEMI");
 			ProgressBar bar = (ProgressBar)form.Controls["stsPrenos"];
