@@ -515,7 +515,7 @@ namespace wScan
 			wTrep = false;
 
 			Label1.Text = "";
-			while (1 != 0)
+			while (true)
 			{
 				//ISPRATI KOMANDA
 				m_CommPort.Write(wZapis + wCheck + '\r');
@@ -737,7 +737,7 @@ namespace wScan
 
 				TextBox1.Text = "Prevzemam zapisi: ";
 
-				while (1 != 0)
+				while (true)
 				{
 					if (!ZemiEdenZapisPoProtokol(ref cProbajProcit, ref wStatus))
 					{
@@ -825,11 +825,11 @@ namespace wScan
 
 			string wProcitano = null;
 
-			while (1 != 0)
+			while (true)
 			{
 				wOK = false;
 
-				while (1 != 0)
+				while (true)
 				{
 					cInc = ReadEdenChar();
 					if (Operators.CompareString(cInc, "", false) != 0)
@@ -940,7 +940,7 @@ namespace wScan
 					return;
 
 				wStatus = "";
-				while (1 != 0)
+				while (true)
 				{
 					cVnesenChar = ReadEdenChar();
 					if (Operators.CompareString(cVnesenChar, "", false) != 0)
@@ -974,7 +974,7 @@ namespace wScan
 
 					// Once a second char has arrived, reading stops at the first empty read. A
 					// record split by a gap in the stream then ends without a CR and gets no "D".
-					while (1 != 0)
+					while (true)
 					{
 						cVnesenChar = ReadEdenChar();
 						if (Operators.CompareString(cVnesenChar, "", false) == 0)
