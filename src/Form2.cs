@@ -471,7 +471,6 @@ namespace wScan
 				stsPrenos.Maximum = wBt;
 				stsPrenos.Value = 0;
 
-				int i = 0;
 				string ctmp = "";
 
 				for (int wClan = 0; wClan <= wBt - 1; wClan++)
@@ -578,7 +577,6 @@ namespace wScan
 
 		private string ReadDodekaIma()
 		{
-			int cbExisting = 0;
 			string cInChar = null;
 
 			cInChar = "";
@@ -601,7 +599,6 @@ namespace wScan
 
 		private string ReadEdenChar()
 		{
-			int cbns = 0;
 			string cInc = null;
 			cInc = "";
 
@@ -632,12 +629,9 @@ namespace wScan
 			int wBajta = 0;
 			int wcel = 0;
 			int wOst = 0;
-			string cPole = null;
 
-			cPole = "";
 			wBajta = 0;
-			int loopTo = wZapis.Length - 1;
-			for (i = 0; i <= loopTo; i++)
+			for (i = 0; i <= wZapis.Length - 1; i++)
 			{
 				wBajta += (int)Strings.Asc(wZapis.Substring(i, 1));
 			}
@@ -1043,7 +1037,6 @@ namespace wScan
 		{
 			int wPocetok = 0;
 			int wKraj = 0;
-			string cChek = null;
 			string wRes = "X";
 
 			wPocetok = wProbajProcit.IndexOf("qyqy");
@@ -1089,8 +1082,7 @@ namespace wScan
 			wLen = cChek.Length;
 			wBajta = 0;
 
-			int loopTo = wLen;
-			for (i = 1; i <= loopTo; i++)
+			for (i = 1; i <= wLen; i++)
 			{
 				wBajta += (int)Strings.Asc(cChek.Substring(i - 1, 1));
 			}
@@ -1116,10 +1108,7 @@ namespace wScan
 		private int Kolku_Da_Ocekuvam_Zapisi(string wProbajProcit)
 		{
 			int wPocetok = 0;
-			int wKraj = 0;
 			int wDolz = 0;
-			string cChek = null;
-			string wRes = "X";
 			string wTxt = null;
 			int wt_OvoGo_Chitav = 0;
 
@@ -1163,8 +1152,7 @@ namespace wScan
 				if (!(acPole == null))
 					wBr = acPole.Length;
 
-				int loopTo = wBr;
-				for (i = 1; i <= loopTo; i++)
+				for (i = 1; i <= wBr; i++)
 				{
 					Zapisi_1_Procitano(bw, acPole[i - 1]);
 				}
@@ -1187,12 +1175,9 @@ namespace wScan
 
 			int i = 0;
 			int wTL = 0;
-			string tL = null;
 
 			wTL = wTekst.Length;
-			tL = "";
-            int loopTo = wTL - 1;
-			for (i = 0; i <= loopTo; i++)
+			for (i = 0; i <= wTL - 1; i++)
 			{
 				// Each char goes through BinaryWriter's default UTF-8 encoding, so chars above
 				// 127, such as Chr(200), take more than one byte.
