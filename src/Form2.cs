@@ -103,7 +103,7 @@ namespace wScan
 			//
 			//Button1
 			//
-            Button1.Font = new System.Drawing.Font("Microsoft Sans Serif", 20.25f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, Conversions.ToByte("0"));
+			Button1.Font = new System.Drawing.Font("Microsoft Sans Serif", 20.25f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, (byte)0);
 			Button1.Location = new System.Drawing.Point(112, 296);
 			Button1.Name = "Button1";
 			Button1.Size = new System.Drawing.Size(224, 64);
@@ -119,7 +119,7 @@ namespace wScan
 			//
 			//Button2
 			//
-            Button2.Font = new System.Drawing.Font("Microsoft Sans Serif", 20.25f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, Conversions.ToByte("0"));
+			Button2.Font = new System.Drawing.Font("Microsoft Sans Serif", 20.25f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, (byte)0);
 			Button2.Location = new System.Drawing.Point(360, 296);
 			Button2.Name = "Button2";
 			Button2.Size = new System.Drawing.Size(192, 64);
@@ -633,7 +633,7 @@ namespace wScan
 			wBajta = 0;
 			for (i = 0; i <= wZapis.Length - 1; i++)
 			{
-				wBajta += (int)Strings.Asc(wZapis.Substring(i, 1));
+				wBajta += Strings.Asc(wZapis.Substring(i, 1));
 			}
 			// The high part only fits one char while the sum stays below 65536, which limits how
 			// long a record can be.
@@ -742,7 +742,7 @@ namespace wScan
 
 					// The array grows by one element per record, copying the old contents each
 					// time.
-					aZapisi = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)aZapisi, new string[i + 1]);
+					aZapisi = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(aZapisi, new string[i + 1]);
 					aZapisi[i] = cProbajProcit;
 					TextBox2.Text = cProbajProcit.Trim();
 					try
@@ -1084,7 +1084,7 @@ namespace wScan
 
 			for (i = 1; i <= wLen; i++)
 			{
-				wBajta += (int)Strings.Asc(cChek.Substring(i - 1, 1));
+				wBajta += Strings.Asc(cChek.Substring(i - 1, 1));
 			}
 			wcel = wBajta / 256;
 			wOst = wBajta - wcel * 256;
