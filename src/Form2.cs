@@ -217,14 +217,7 @@ namespace wScan
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if (_Label2 != null)
-				{
-				}
-
 				_Label2 = value;
-				if (_Label2 != null)
-				{
-				}
 			}
 		}
 
@@ -237,14 +230,7 @@ namespace wScan
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if (_Label1 != null)
-				{
-				}
-
 				_Label1 = value;
-				if (_Label1 != null)
-				{
-				}
 			}
 		}
 
@@ -257,14 +243,7 @@ namespace wScan
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if (_TextBox2 != null)
-				{
-				}
-
 				_TextBox2 = value;
-				if (_TextBox2 != null)
-				{
-				}
 			}
 		}
 
@@ -277,14 +256,7 @@ namespace wScan
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if (_Label3 != null)
-				{
-				}
-
 				_Label3 = value;
-				if (_Label3 != null)
-				{
-				}
 			}
 		}
 
@@ -297,14 +269,7 @@ namespace wScan
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if (_Label4 != null)
-				{
-				}
-
 				_Label4 = value;
-				if (_Label4 != null)
-				{
-				}
 			}
 		}
 
@@ -317,14 +282,7 @@ namespace wScan
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				if (_stsPrenos != null)
-				{
-				}
-
 				_stsPrenos = value;
-				if (_stsPrenos != null)
-				{
-				}
 			}
 		}
 		private System.Windows.Forms.Label _Label2;
