@@ -633,7 +633,7 @@ namespace wScan
 				MPortOpen = true;
 				System.Threading.Thread.Sleep(200);
 
-				ZapisiXml();
+				ZemiZapisi();
 
 				Application.DoEvents();
 				m_CommPort.Close();
@@ -666,7 +666,7 @@ namespace wScan
 		/// Collects records until ZemiEdenZapisPoProtokol returns false. The file is written only
 		/// if the transfer ended with status "K". A cancel or timeout discards everything received.
 		/// </summary>
-		private bool ZapisiXml()
+		private bool ZemiZapisi()
 		{
 			//ITRANSFER PODATOCI
 
