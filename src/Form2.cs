@@ -847,7 +847,7 @@ namespace wScan
 						wStatus = "X";
 					}
 				}
-				// "E" is never assigned in the code shown; only "K" actually ends the loop here.
+				// "E" is never assigned; only "K" ends the loop here.
 				if (Operators.CompareString(wStatus, "E", false) == 0 || Operators.CompareString(wStatus, "K", false) == 0)
 				{
 					break;
